@@ -48,13 +48,13 @@ public static class Program
                 break;
             case "mouse":
                 var xy = rest.Split(' ');
-                Mouse.current.position.SetValue(new Vector2(float.Parse(xy[0]), float.Parse(xy[1])));
+                Mouse.current.position.Set(new Vector2(float.Parse(xy[0]), float.Parse(xy[1])));
                 break;
             case "down":
-                Mouse.current.leftButton.SetPressed(true);
+                Mouse.current.leftButton.Press();
                 break;
             case "up":
-                Mouse.current.leftButton.SetPressed(false);
+                Mouse.current.leftButton.Release();
                 break;
             case "click":
                 var found = ClayUI.instance.lastElements.Take(ClayUI.instance.lastElementCount)
@@ -64,11 +64,11 @@ public static class Program
                     return $"no text \"{rest}\" on the screen\n";
                 }
                 var e = found[0].gpu;
-                Mouse.current.position.SetValue(new Vector2(e.pos.x + e.size.x / 2, Screen.height - (e.pos.y + e.size.y / 2)));
+                Mouse.current.position.Set(new Vector2(e.pos.x + e.size.x / 2, Screen.height - (e.pos.y + e.size.y / 2)));
                 Frames(1);
-                Mouse.current.leftButton.SetPressed(true);
+                Mouse.current.leftButton.Press();
                 Frames(1);
-                Mouse.current.leftButton.SetPressed(false);
+                Mouse.current.leftButton.Release();
                 Frames(1);
                 break;
             case "hold":
@@ -85,9 +85,9 @@ public static class Program
                 break;
             case "key":
                 var key = Keyboard.current.f3Key;
-                key.SetPressed(true);
+                key.Press();
                 Frames(1);
-                key.SetPressed(false);
+                key.Release();
                 break;
             case "type":
                 if (!NameField.isReadOnly)
@@ -96,19 +96,13 @@ public static class Program
                 }
                 break;
             case "enter":
-                using (var evt = new KeyUpEvent { keyCode = KeyCode.Return })
-                {
-                    NameField.SendEvent(evt);
-                }
+                NameField.SendEvent(new KeyUpEvent { keyCode = KeyCode.Return });
                 break;
             case "button":
-                using (var evt = new ClickEvent())
-                {
-                    Player.instance.Leaderboard.rootVisualElement.Q<Button>(rest).SendEvent(evt);
-                }
+                Player.instance.Leaderboard.rootVisualElement.Q<Button>(rest).SendEvent(new ClickEvent());
                 break;
             case "screen":
-                return Screen();
+                return PrintScreen();
             default:
                 return $"unknown command: {words[0]}\n";
         }
@@ -116,7 +110,7 @@ public static class Program
     }
 
     /// <summary>What a screen would show: the UI's last frame, the visible documents, a status line.</summary>
-    public static string Screen()
+    public static string PrintScreen()
     {
         var output = new StringWriter();
         var ui = ClayUI.instance;

@@ -50,12 +50,14 @@ public static class Scenes
         Input = new InputActionAsset();
         var gameplay = Input.AddActionMap(GameplayMap);
         var input = Make<StormInput>("StormInput", Vector3.zero);
-        foreach (InputName inputName in System.Enum.GetValues(typeof(InputName)))
+        var names = (InputName[])System.Enum.GetValues(typeof(InputName));
+        input.bindings = System.Array.ConvertAll(names, inputName => new StormInput.Binding
         {
-            input.Set(inputName, new InputActionProperty(gameplay.AddAction(inputName.ToString())));
-        }
-        var leaderboard = Input.AddActionMap(LeaderboardMap);
-        leaderboard.AddAction("Submit");
+            name = inputName,
+            actions = new[] { new InputActionProperty(gameplay.AddAction(inputName.ToString())) },
+        });
+        gameplay.Enable();
+        Input.AddActionMap(LeaderboardMap);
 
         var ui = Make<GlobalUI>("GlobalUI", Vector3.zero);
         ui.fonts = new[] { new Font(), new Font() };

@@ -20,6 +20,7 @@ public enum InputName
     TiltSideways,
     NextCheckpoint,
     PrevCheckpoint,
+    Menu,
 }
 
 /// <summary>
@@ -1055,7 +1056,7 @@ public class Player : MonoBehaviour
 
             if(!IsOnGround)
             {
-                float centi = 0.0f;
+                float centi = Quaternion.Angle(State.TrickBaseTransform.rotation, Body.transform.rotation);
 
                 State.TrickMaxRotation = Mathf.Max(State.TrickMaxRotation, centi);
             }

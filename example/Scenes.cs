@@ -94,6 +94,7 @@ public static class Scenes
         player.GroundLayers = 1 << GroundLayer;
 
         player.Body = Part("Body", new Vector3(0, 0.9f, 0), 0.3f);
+        player.Body.mass = 2f;
         player.FrontWheel = Part("FrontWheel", new Vector3(0, 0.45f, 0.8f), 0.45f);
         player.BackWheel = Part("BackWheel", new Vector3(0, 0.45f, -0.8f), 0.45f);
         player.FrontJoint = player.FrontWheel.gameObject.AddComponent<ConfigurableJoint>();

@@ -393,12 +393,30 @@ namespace UnityEngine
                         continue;
                     }
                     var n = dist > 1e-6f ? d / dist : Vector3.up;
+                    // An impulse at the contact point stops the group's speed into the surface there and
+                    // turns it about its root (inertia of a 0.5 m sphere of gyration); the ground's grip
+                    // stops its spin about the normal.
+                    var root = b.root;
+                    var mass = 0f;
                     foreach (var m in bodies)
                     {
-                        if (m.root == b.root)
+                        mass += m.root == root ? m.mass : 0f;
+                    }
+                    var inertia = mass * 0.25f;
+                    var r = s.worldCenter - n * s.radius - root.transform.position;
+                    var rn = Vector3.Cross(r, n);
+                    var speedIn = Vector3.Dot(root.linearVelocity + Vector3.Cross(root.angularVelocity, r), n);
+                    var j = speedIn < 0f ? -speedIn / (1f / mass + rn.sqrMagnitude / inertia) : 0f;
+                    var w = root.angularVelocity + rn * (j / inertia);
+                    w = Freeze(root, w - n * Vector3.Dot(w, n));
+                    var v = root.linearVelocity + n * (j / mass);
+                    foreach (var m in bodies)
+                    {
+                        if (m.root == root)
                         {
                             m.transform.position += n * (s.radius - dist);
-                            m.linearVelocity -= n * Mathf.Min(0f, Vector3.Dot(m.linearVelocity, n));
+                            m.linearVelocity = v;
+                            m.angularVelocity = w;
                         }
                     }
                 }

@@ -320,75 +320,77 @@ public class Player : MonoBehaviour
                 .BackgroundColor(Color.gray)
                 .Padding(10)
                 .Build())
-            using (new Box("Header").Build())
             {
-                ClayUI.Text($"Replay ({CurrentReplay.CurrentFrameIdx} frames)", valueText);
-                ClayUI.Spacer();
-
-                if (ClayUI.ButtonSmall("x").wasClicked)
+                using (new Box("Header").Build())
                 {
-                    WantDebugReplayMode = false;
-                    ApplyCurrentReplayFrame();
+                    ClayUI.Text($"Replay ({CurrentReplay.CurrentFrameIdx} frames)", valueText);
+                    ClayUI.Spacer();
+
+                    if (ClayUI.ButtonSmall("x").wasClicked)
+                    {
+                        WantDebugReplayMode = false;
+                        ApplyCurrentReplayFrame();
+                    }
                 }
+
+                using (new Box("ReplayControls")
+                    .ChildAlign(Clay_LayoutAlignmentX.CLAY_ALIGN_X_LEFT, Clay_LayoutAlignmentY.CLAY_ALIGN_Y_CENTER)
+                    .Gap(5)
+                    .Build())
+                {
+                    if (ClayUI.ButtonSmall("<<").wasClicked)
+                    {
+                        // Pressing a speed button again while at that speed pauses playback instead.
+                        ReplayPlaybackSpeed = ReplayPlaybackSpeed == -2 ? 0 : -2;
+                    }
+
+                    if (ClayUI.ButtonSmall(ReplayPlaybackSpeed == 0 ? "Play" : "Pause").wasClicked)
+                    {
+                        ReplayPlaybackSpeed = ReplayPlaybackSpeed == 0 ? 1 : 0;
+                    }
+
+                    if (ClayUI.ButtonSmall(">>").wasClicked)
+                    {
+                        ReplayPlaybackSpeed = ReplayPlaybackSpeed == +2 ? 0 : +2;
+                    }
+
+                    ClayUI.Text($"Frame {ReplayPlaybackIndex}", valueText);
+
+                    ClayUI.Spacer();
+
+                    if (ClayUI.ButtonSmall("|<").wasClicked)
+                    {
+                        ReplayPlaybackSpeed = 0;
+                        ReplayPlaybackIndex = 0;
+                    }
+
+                    if (ClayUI.ButtonSmall("<").wasClicked)
+                    {
+                        ReplayPlaybackIndex = Mathf.Max(0, ReplayPlaybackIndex - 1);
+                    }
+
+                    if (ClayUI.ButtonSmall(">").wasClicked)
+                    {
+                        // Stepping forward stops at the last recorded frame, CurrentFrameIdx - 1.
+                        ReplayPlaybackIndex = Mathf.Min(ReplayPlaybackIndex + 1, CurrentReplay.CurrentFrameIdx - 1);
+                    }
+
+                    if (ClayUI.ButtonSmall(">|").wasClicked)
+                    {
+                        ReplayPlaybackIndex = Mathf.Max(0, CurrentReplay.CurrentFrameIdx - 1);
+                    }
+                }
+
+                ClayUI.SliderInt(
+                    new Box("ReplayProgressSlider").Sizing(Clay_SizingAxis.Grow(), Clay_SizingAxis.Fixed(30)),
+                    ref ReplayPlaybackIndex, 0, Mathf.Max(0, CurrentReplay.CurrentFrameIdx - 1));
+
+                var currentFrame = CurrentReplay.GetFrameAt(ReplayPlaybackIndex);
+
+                PrintForcesUI(currentFrame.BackWheel, "Back Wheel:");
+                PrintForcesUI(currentFrame.FrontWheel, "Front Wheel:");
+                PrintForcesUI(currentFrame.Body, "Body:");
             }
-
-            using (new Box("ReplayControls")
-                .ChildAlign(Clay_LayoutAlignmentX.CLAY_ALIGN_X_LEFT, Clay_LayoutAlignmentY.CLAY_ALIGN_Y_CENTER)
-                .Gap(5)
-                .Build())
-            {
-                if (ClayUI.ButtonSmall("<<").wasClicked)
-                {
-                    // Pressing a speed button again while at that speed pauses playback instead.
-                    ReplayPlaybackSpeed = ReplayPlaybackSpeed == -2 ? 0 : -2;
-                }
-
-                if (ClayUI.ButtonSmall(ReplayPlaybackSpeed == 0 ? "Play" : "Pause").wasClicked)
-                {
-                    ReplayPlaybackSpeed = ReplayPlaybackSpeed == 0 ? 1 : 0;
-                }
-
-                if (ClayUI.ButtonSmall(">>").wasClicked)
-                {
-                    ReplayPlaybackSpeed = ReplayPlaybackSpeed == +2 ? 0 : +2;
-                }
-
-                ClayUI.Text($"Frame {ReplayPlaybackIndex}", valueText);
-
-                ClayUI.Spacer();
-
-                if (ClayUI.ButtonSmall("|<").wasClicked)
-                {
-                    ReplayPlaybackSpeed = 0;
-                    ReplayPlaybackIndex = 0;
-                }
-
-                if (ClayUI.ButtonSmall("<").wasClicked)
-                {
-                    ReplayPlaybackIndex = Mathf.Max(0, ReplayPlaybackIndex - 1);
-                }
-
-                if (ClayUI.ButtonSmall(">").wasClicked)
-                {
-                    // Stepping forward stops at the last recorded frame, CurrentFrameIdx - 1.
-                    ReplayPlaybackIndex = Mathf.Min(ReplayPlaybackIndex + 1, CurrentReplay.CurrentFrameIdx - 1);
-                }
-
-                if (ClayUI.ButtonSmall(">|").wasClicked)
-                {
-                    ReplayPlaybackIndex = Mathf.Max(0, CurrentReplay.CurrentFrameIdx - 1);
-                }
-            }
-
-            ClayUI.SliderInt(
-                new Box("ReplayProgressSlider").Sizing(Clay_SizingAxis.Grow(), Clay_SizingAxis.Fixed(30)),
-                ref ReplayPlaybackIndex, 0, Mathf.Max(0, CurrentReplay.CurrentFrameIdx - 1));
-
-            var currentFrame = CurrentReplay.GetFrameAt(ReplayPlaybackIndex);
-
-            PrintForcesUI(currentFrame.BackWheel, "Back Wheel:");
-            PrintForcesUI(currentFrame.FrontWheel, "Front Wheel:");
-            PrintForcesUI(currentFrame.Body, "Body:");
         }
     }
 

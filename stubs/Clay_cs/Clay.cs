@@ -599,7 +599,6 @@ namespace Clay_cs
             float gaps = e.Along(a) ? Math.Max(0, flowCount - 1) * e.Gap : 0;
             foreach (var k in e.kids)
             {
-                if (k.isText) continue;
                 var axis = k.Axis(a);
                 if (axis.type == Clay__SizingType.CLAY__SIZING_TYPE_PERCENT) k.size[a] = (k.Floating || !e.Along(a) ? inner : inner - gaps) * axis.percent;
                 else if (axis.type == Clay__SizingType.CLAY__SIZING_TYPE_GROW && !k.Floating && !e.Along(a)) k.size[a] = Math.Clamp(inner, axis.min, Max(axis));

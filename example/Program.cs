@@ -134,6 +134,7 @@ public static class Program
             {
                 if (document.rootVisualElement.visible)
                 {
+                    output.WriteLine($"document {document.name} opacity {document.rootVisualElement.style.opacity.value:F2}");
                     PrintDocument(output, document.rootVisualElement);
                 }
             }

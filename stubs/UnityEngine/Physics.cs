@@ -371,52 +371,56 @@ namespace UnityEngine
                 }
             }
 
-            // Contact: a sphere sunk into a solid collider lifts its whole group out, which loses the speed into it.
-            foreach (var c in colliders)
+            // Contact: a sphere sunk into a solid collider lifts its whole group out, which loses the speed into it;
+            // a few passes let the contacts of one group settle together.
+            for (int pass = 0; pass < 4; pass++)
             {
-                var b = c.attachedRigidbody;
-                if (!(c is SphereCollider s) || c.isTrigger || !b || b.isKinematic)
+                foreach (var c in colliders)
                 {
-                    continue;
-                }
-                foreach (var o in colliders)
-                {
-                    var ob = o.attachedRigidbody;
-                    if (o.isTrigger || (ob && ob.root == b.root))
+                    var b = c.attachedRigidbody;
+                    if (!(c is SphereCollider s) || c.isTrigger || !b || b.isKinematic)
                     {
                         continue;
                     }
-                    var d = s.worldCenter - o.ClosestPoint(s.worldCenter);
-                    var dist = d.magnitude;
-                    if (dist >= s.radius)
+                    foreach (var o in colliders)
                     {
-                        continue;
-                    }
-                    var n = dist > 1e-6f ? d / dist : Vector3.up;
-                    // An impulse at the contact point stops the group's speed into the surface there and
-                    // turns it about its root (inertia of a 0.5 m sphere of gyration); the ground's grip
-                    // stops its spin about the normal.
-                    var root = b.root;
-                    var mass = 0f;
-                    foreach (var m in bodies)
-                    {
-                        mass += m.root == root ? m.mass : 0f;
-                    }
-                    var inertia = mass * 0.25f;
-                    var r = s.worldCenter - n * s.radius - root.transform.position;
-                    var rn = Vector3.Cross(r, n);
-                    var speedIn = Vector3.Dot(root.linearVelocity + Vector3.Cross(root.angularVelocity, r), n);
-                    var j = speedIn < 0f ? -speedIn / (1f / mass + rn.sqrMagnitude / inertia) : 0f;
-                    var w = root.angularVelocity + rn * (j / inertia);
-                    w = Freeze(root, w - n * Vector3.Dot(w, n));
-                    var v = root.linearVelocity + n * (j / mass);
-                    foreach (var m in bodies)
-                    {
-                        if (m.root == root)
+                        var ob = o.attachedRigidbody;
+                        if (o.isTrigger || (ob && ob.root == b.root))
                         {
-                            m.transform.position += n * (s.radius - dist);
-                            m.linearVelocity = v;
-                            m.angularVelocity = w;
+                            continue;
+                        }
+                        var d = s.worldCenter - o.ClosestPoint(s.worldCenter);
+                        var dist = d.magnitude;
+                        if (dist >= s.radius + 0.01f)
+                        {
+                            continue;
+                        }
+                        var n = dist > 1e-6f ? d / dist : Vector3.up;
+                        // An impulse at the contact point stops the group's speed into the surface there and
+                        // turns it about its root (inertia of a 0.5 m sphere of gyration); the ground's grip
+                        // stops its spin about the normal.
+                        var root = b.root;
+                        var mass = 0f;
+                        foreach (var m in bodies)
+                        {
+                            mass += m.root == root ? m.mass : 0f;
+                        }
+                        var inertia = mass * 0.25f;
+                        var r = s.worldCenter - n * s.radius - root.transform.position;
+                        var rn = Vector3.Cross(r, n);
+                        var speedIn = Vector3.Dot(root.linearVelocity + Vector3.Cross(root.angularVelocity, r), n);
+                        var j = speedIn < 0f ? -speedIn / (1f / mass + rn.sqrMagnitude / inertia) : 0f;
+                        var w = root.angularVelocity + rn * (j / inertia);
+                        w = Freeze(root, w - n * Vector3.Dot(w, n));
+                        var v = root.linearVelocity + n * (j / mass);
+                        foreach (var m in bodies)
+                        {
+                            if (m.root == root)
+                            {
+                                m.transform.position += n * Mathf.Max(0f, s.radius - dist);
+                                m.linearVelocity = v;
+                                m.angularVelocity = w;
+                            }
                         }
                     }
                 }

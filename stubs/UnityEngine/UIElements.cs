@@ -155,7 +155,7 @@ namespace UnityEngine.UIElements
 
     class InlineStyle : IStyle
     {
-        public StyleFloat opacity { get; set; }
+        public StyleFloat opacity { get; set; } = 1f;
         public StyleColor color { get; set; }
         public StyleLength left { get; set; }
     }

@@ -27,12 +27,17 @@ public static class Scenes
         return new AnimationCurve(keys);
     }
 
-    static T Make<T>(string name, Vector3 position, Transform parent = null) where T : Component, new()
+    static GameObject Place(string name, Vector3 position, Transform parent = null)
     {
         var go = new GameObject(name);
         go.transform.parent = parent;
         go.transform.position = position;
-        return go.AddComponent<T>();
+        return go;
+    }
+
+    static T Make<T>(string name, Vector3 position, Transform parent = null) where T : Component, new()
+    {
+        return Place(name, position, parent).AddComponent<T>();
     }
 
     /// <summary>Registers the scenes and builds the persistent one, as the engine does at start.</summary>
@@ -100,12 +105,10 @@ public static class Scenes
         player.FrontJoint = player.FrontWheel.gameObject.AddComponent<ConfigurableJoint>();
         player.BackJoint = player.BackWheel.gameObject.AddComponent<ConfigurableJoint>();
         var body = player.Body.transform;
-        player.FrontWheelVisualization = new GameObject("FrontWheelVisual");
-        player.FrontWheelVisualization.transform.parent = body;
-        player.BackWheelVisualization = new GameObject("BackWheelVisual");
-        player.BackWheelVisualization.transform.parent = body;
-        player.LookTargetHead = Make<Transform>("LookTargetHead", new Vector3(0, 1.8f, 0.2f), body);
-        player.LookTargetBike = Make<Transform>("LookTargetBike", new Vector3(0, 0.9f, 0.5f), body);
+        player.FrontWheelVisualization = Place("FrontWheelVisual", player.FrontWheel.transform.position, body);
+        player.BackWheelVisualization = Place("BackWheelVisual", player.BackWheel.transform.position, body);
+        player.LookTargetHead = Place("LookTargetHead", new Vector3(0, 1.8f, 0.2f), body).transform;
+        player.LookTargetBike = Place("LookTargetBike", new Vector3(0, 0.9f, 0.5f), body).transform;
         player.CharacterAnimator = Make<Animator>("Rider", new Vector3(0, 1.4f, 0), body);
         player.TailAnim = player.CharacterAnimator.gameObject.AddComponent<TailAnimator>();
         player.TechParticles = Make<ParticleSystem>("TechParticles", Vector3.zero, body);
@@ -155,7 +158,9 @@ public static class Scenes
 
         foreach (var position in new[] { new Vector3(4, 0, 20), new Vector3(-4, 0, 40) })
         {
+            // A flag's local y runs along the track, so its side tells which way the bike passes.
             var flag = Make<FlagsEffect>("Flag", position);
+            flag.transform.rotation = Quaternion.Euler(90, 0, 0);
             flag.Anim = flag.gameObject.AddComponent<Animator>();
         }
     }

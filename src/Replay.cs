@@ -61,12 +61,8 @@ public struct RigidbodyReplayFrame
     {
         rb.transform.position = position;
         rb.transform.rotation = rotation;
-        // Kinematic bodies (playback) only take the pose; the engine refuses velocities on them.
-        if (rb.isKinematic == false)
-        {
-            rb.linearVelocity = linearVelocity;
-            rb.angularVelocity = angularVelocity;
-        }
+        rb.linearVelocity = linearVelocity;
+        rb.angularVelocity = angularVelocity;
     }
 }
 

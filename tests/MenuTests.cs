@@ -79,10 +79,10 @@ public class MenuTests
         Assert.Contains(Texts, e => e.text == "Two Frames");
         Session.Run("click Off");
         Assert.DoesNotContain(Texts, e => e.text == "Two Frames");
-        Session.Run("click Off", "click Two Frames");
+        Session.Run("click Off", "click Two Frames", "frames 1");
         Assert.Equal(2, QualitySettings.vSyncCount);
         Assert.DoesNotContain(Texts, e => e.text == "Three Frames");
-        Session.Run("click Save");
+        Session.Run("click Save", "frames 1");
         Assert.Equal(MainMenuState.Startup, ui.mainMenuState);
         Assert.Equal(2, ui.settings.vSyncCount);
 

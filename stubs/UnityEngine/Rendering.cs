@@ -138,13 +138,12 @@ namespace UnityEngine
             Structured = 16,
         }
 
-        readonly Array data;
+        Array data;
 
         public GraphicsBuffer(Target target, int count, int stride)
         {
             this.count = count;
             this.stride = stride;
-            data = new object[count];
         }
 
         public int count { get; }
@@ -152,6 +151,7 @@ namespace UnityEngine
 
         public void SetData(Array data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count)
         {
+            this.data ??= Array.CreateInstance(data.GetType().GetElementType(), this.count);
             Array.Copy(data, managedBufferStartIndex, this.data, graphicsBufferStartIndex, count);
         }
 

@@ -74,6 +74,7 @@ public static class Scenes
             buttonBorder = Color.black,
             panelBackground = new Color(0.1f, 0.1f, 0.12f, 0.9f),
         };
+        ui.settings = new GlobalSettings { globalVolume = 1, effectsVolume = 1, musicVolume = 1, vSyncCount = 1 };
         ui.screenFadeMaterial = new Material();
         ui.fadeAnimation = Curve(0, 0, 0.5f, 1, 1, 0);
         ui.mainMenuScene = MainMenu;

@@ -132,7 +132,8 @@ public class Box
         if (defaultButton)
         {
             var style = GlobalUI.GetDefaultStyle();
-            var color = !Clay.PointerOver(decl.id) ? style.buttonBGDefault : Mouse.current.leftButton.isPressed ? style.buttonBGActive : style.buttonBGHover;
+            // Inside a disabled block a button keeps its default look, as it takes no input.
+            var color = !Clay.PointerOver(decl.id) || ClayUI.instance?.disabled > 0 ? style.buttonBGDefault : Mouse.current.leftButton.isPressed ? style.buttonBGActive : style.buttonBGHover;
             decl.backgroundColor = ClayUI.ToClayColor(color);
         }
         Clay.ConfigureOpenElement(decl);

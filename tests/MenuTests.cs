@@ -8,9 +8,10 @@ using Xunit;
 
 public class MenuTests
 {
-    static UIElementData[] Elements => ClayUI.instance.lastElements.Take(ClayUI.instance.lastElementCount).ToArray();
-
-    static UIElementData[] Of(Clay_RenderCommandType type) => Elements.Where(e => e.commandType == type).ToArray();
+    static UIElementData[] Of(Clay_RenderCommandType type)
+    {
+        return ClayUI.instance.lastElements.Take(ClayUI.instance.lastElementCount).Where(e => e.commandType == type).ToArray();
+    }
 
     static UIElementData[] Texts => Of(Clay_RenderCommandType.CLAY_RENDER_COMMAND_TYPE_TEXT);
 
@@ -47,11 +48,10 @@ public class MenuTests
         Assert.True(SceneManager.GetSceneByName(Scenes.MainMenu).isLoaded);
         var fade = ui.screenFadeMaterial.GetFloat("_Progress");
         var title = Texts.First(e => e.textSettings.fontSize == 100);
-        Assert.Equal(0.01f, title.textSettings.wobbleAmplitude);
-        Assert.Equal(1f, title.textSettings.wobbleSpeed);
+        Assert.Equal((0.01f, 1f), (title.textSettings.wobbleAmplitude, title.textSettings.wobbleSpeed));
         Assert.All(new[] { "Play", "Settings", "Quit" }, name => Text(name));
-        Session.Run("frames 30");
         Assert.True(fade > 0);
+        Session.Run("frames 30");
         Assert.Equal(0f, ui.screenFadeMaterial.GetFloat("_Progress"));
         Assert.InRange(Texts.First(e => e.textSettings.fontSize == 100).gpu.color.w, title.gpu.color.w + 0.3f, 0.99f);
     }
@@ -75,11 +75,11 @@ public class MenuTests
         Assert.Equal(new[] { 0.5f, 0.75f, 0.9f }, new[] { ui.settings.globalVolume, ui.settings.effectsVolume, ui.settings.musicVolume }.Select(v => MathF.Round(v, 3)));
 
         // The dropdown opens, a second click closes it, and a choice sets vsync and closes it.
-        Session.Run("click Off");
+        Session.Run("click One Frame (Default)");
         Assert.Contains(Texts, e => e.text == "Two Frames");
-        Session.Run("click Off");
+        Session.Run("click One Frame (Default)");
         Assert.DoesNotContain(Texts, e => e.text == "Two Frames");
-        Session.Run("click Off", "click Two Frames", "frames 1");
+        Session.Run("click One Frame (Default)", "click Two Frames", "frames 1");
         Assert.Equal(2, QualitySettings.vSyncCount);
         Assert.DoesNotContain(Texts, e => e.text == "Three Frames");
         Session.Run("click Save", "frames 1");
@@ -112,7 +112,7 @@ public class MenuTests
         var ui = GlobalUI.instance;
         Session.Run("tap Menu", "frames 1");
         Assert.Equal(GameMenuState.Paused, ui.gameMenuState);
-        Session.Run("click Main Menu", "frames 60");
+        Assert.Equal("", Session.Run("click Main Menu", "frames 60"));
         Assert.Equal(GameMenuState.Paused, ui.gameMenuState);
         Assert.Equal(SceneState.Playing, ui.sceneState);
         Session.Run("click Continue");
@@ -179,12 +179,10 @@ public class MenuTests
         var border = Of(Clay_RenderCommandType.CLAY_RENDER_COMMAND_TYPE_BORDER).Single();
         var text = Texts.Single();
         Assert.Equal(3, ClayUI.instance.lastElementCount);
-        Assert.Equal((new Vector2(0, 0), new Vector2(300, 200)), (rect.gpu.pos, rect.gpu.size));
+        Assert.All(new[] { rect, border }, e => Assert.Equal((new Vector2(0, 0), new Vector2(300, 200)), (e.gpu.pos, e.gpu.size)));
         Assert.True(Near(new Color(1, 0, 0, 0.5f), rect.gpu.color));
-        Assert.Equal(new Vector4(6, 6, 6, 6), rect.gpu.borderRadius);
-        Assert.Equal((new Vector2(0, 0), new Vector2(300, 200)), (border.gpu.pos, border.gpu.size));
+        Assert.Equal((new Vector4(6, 6, 6, 6), new Vector4(2, 2, 2, 2)), (rect.gpu.borderRadius, border.gpu.borderSize));
         Assert.True(Near(Color.black, border.gpu.borderColor));
-        Assert.Equal(new Vector4(2, 2, 2, 2), border.gpu.borderSize);
         Assert.Equal(("Hello", new Vector2(10, 10), (ushort)40), (text.text, text.gpu.pos, text.textSettings.fontSize));
         Assert.True(Near(settings.color, text.gpu.color));
         Assert.Equal((0.5f, 2f), (text.textSettings.wobbleAmplitude, text.textSettings.wobbleSpeed));

@@ -47,6 +47,7 @@ public class MenuTests
         var ui = GlobalUI.instance;
         Assert.True(SceneManager.GetSceneByName(Scenes.MainMenu).isLoaded);
         var fade = ui.screenFadeMaterial.GetFloat("_Progress");
+        // The title is the one text at size 100.
         var title = Texts.First(e => e.textSettings.fontSize == 100);
         Assert.Equal((0.01f, 1f), (title.textSettings.wobbleAmplitude, title.textSettings.wobbleSpeed));
         Assert.All(new[] { "Play", "Settings", "Quit" }, name => Text(name));

@@ -102,7 +102,6 @@ namespace Clay_cs
     public struct Clay_ElementData
     {
         public Clay_BoundingBox boundingBox;
-        public bool found;
     }
 
     public enum Clay__SizingType
@@ -286,7 +285,6 @@ namespace Clay_cs
 
     public unsafe struct Clay_RenderCommandArray
     {
-        public int capacity;
         public int length;
         public Clay_RenderCommand* internalArray;
     }
@@ -442,8 +440,8 @@ namespace Clay_cs
 
         public static Clay_ElementData GetElementData(Clay_ElementId id)
         {
-            bool found = current.boxes.TryGetValue(id.id, out var box);
-            return new Clay_ElementData { boundingBox = box, found = found };
+            current.boxes.TryGetValue(id.id, out var box);
+            return new Clay_ElementData { boundingBox = box };
         }
 
         static uint Hash(string key, uint seed)
@@ -545,7 +543,7 @@ namespace Clay_cs
             var root = s.open.Peek();
             if (s.overflow)
             {
-                return new Clay_RenderCommandArray { capacity = 2 * s.capacity, internalArray = s.commands };
+                return new Clay_RenderCommandArray { internalArray = s.commands };
             }
             for (int a = 0; a < 2; a++)
             {
@@ -561,7 +559,7 @@ namespace Clay_cs
             {
                 Emit(s, s.roots[i], ref n);
             }
-            return new Clay_RenderCommandArray { capacity = 2 * s.capacity, length = n, internalArray = s.commands };
+            return new Clay_RenderCommandArray { length = n, internalArray = s.commands };
         }
 
         public static Clay_RenderCommand* RenderCommandArrayGet(Clay_RenderCommandArray array, int index) => index >= 0 && index < array.length ? array.internalArray + index : null;

@@ -31,7 +31,7 @@ public class ClayUI
 
     public string openDropdownId;
     /// <summary>
-    /// Nesting depth of StartDisabled blocks; any value above zero suppresses button input.
+    /// Nesting depth of StartDisabled blocks; any value above zero suppresses button and slider input.
     /// </summary>
     public int disabled;
     private static readonly ProfilerMarker markerClayEnd = new ProfilerMarker("ClayUI End");
@@ -307,8 +307,11 @@ public class ClayUI
 
         using (box.ChildAlignCenter().Build())
         {
-            var mouseOverInner = Clay.IsHovered();
+            var mouseOverInner = Clay.IsHovered() && !(instance?.disabled > 0);
             var isClicked = mouseOverInner && Mouse.current.leftButton.IsPressed();
+            data.isHovered = mouseOverInner;
+            data.isDown = isClicked;
+            data.wasClicked = mouseOverInner && Mouse.current.leftButton.wasReleasedThisFrame;
 
             Clay_BoundingBox lineBounds;
             using (new Box("SliderLine").Sizing(Clay_SizingAxis.Grow(), Clay_SizingAxis.Fixed(4)).BackgroundColor(Color.white).Radius(2).Build())
@@ -344,7 +347,7 @@ public class ClayUI
 
         using (box.ChildAlignCenter().Build())
         {
-            var mouseOverInner = Clay.IsHovered();
+            var mouseOverInner = Clay.IsHovered() && !(instance?.disabled > 0);
             data.isHovered = mouseOverInner;
             data.isDown = mouseOverInner && Mouse.current.leftButton.IsPressed();
             data.wasClicked = mouseOverInner && Mouse.current.leftButton.wasReleasedThisFrame;

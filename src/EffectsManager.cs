@@ -44,7 +44,10 @@ public class EffectsManager : MonoBehaviour
             Debug.LogError("Order of operations issue!");
             return;
         }
-        Instance = null;
+        if(Instance == this)
+        {
+            Instance = null;
+        }
     }
 
     void Start()

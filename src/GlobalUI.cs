@@ -386,8 +386,8 @@ public class GlobalUI : MonoBehaviour {
 
     void RenderCountdownNumber(string text, float distance, float progress, ushort fontSize) {
         // Only the first 3/4 of progress slides the number, from -distance/2 to +distance/2.
-        // Outside 0..1 nothing is drawn.
-        float p = progress * 0.75f;
+        // Outside that nothing is drawn.
+        float p = progress / 0.75f;
         if (p <= 0 || p >= 1) return;
         using (new Box(text+"_frame").FloatingCenter(0, -distance / 2 + p * distance).Build()) {
             Text(text, TextSettings.Default().Size(fontSize));

@@ -31,6 +31,7 @@ public class Leaderboard
 {
     public LeaderboardSave SaveData = new LeaderboardSave();
     public string LastSubmittedName = "";
+    private bool loadFailed = false;
     
     public void Load()
     {
@@ -47,10 +48,16 @@ public class Leaderboard
             // Bail out, do not save.
             Debug.LogWarning("Loading leaderboard failed:");
             Debug.LogWarning(e);
+            loadFailed = !(e is FileNotFoundException);
         }
     }
     public void Save()
     {
+        // A file that is there but could not be read is kept, not overwritten.
+        if (loadFailed)
+        {
+            return;
+        }
         try
         {
             SaveData.Entries.Sort((a, b) => a.Time < b.Time ? -1 : 1);

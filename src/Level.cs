@@ -38,9 +38,8 @@ public class Level : MonoBehaviour
                 IsCompleted = true;
                 // With several finished groups, the last one in array order sets CompletionTime.
                 CompletionTime = group.Finish.FirstHitTime;
-                // Compares FirstHitTime but stores LastHitTime; the group stored last here becomes
-                // LastCheckpointGroup.
-                if (group.Finish.FirstHitTime > LastCheckpointTime)
+                // The group whose finish was hit most recently becomes LastCheckpointGroup.
+                if (group.Finish.LastHitTime > LastCheckpointTime)
                 {
                     LastCheckpointTime = group.Finish.LastHitTime;
                     // LastCheckpointGroup is not cleared above, so it keeps its value when nothing

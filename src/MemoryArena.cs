@@ -27,9 +27,9 @@ public partial struct MemoryArena
         return ref Unsafe.As<byte, T>(ref AllocateBytes(Marshal.SizeOf<T>()));
     }
 
-    public ref T[] AllocateArray<T>(nint count) where T : struct
+    public Span<T> AllocateArray<T>(nint count) where T : struct
     {
-        return ref Unsafe.As<byte, T[]>(ref AllocateBytes(Marshal.SizeOf<T>() * count));
+        return MemoryMarshal.CreateSpan(ref Unsafe.As<byte, T>(ref AllocateBytes(Marshal.SizeOf<T>() * count)), (int)count);
     }
 
     /// <summary>

@@ -1141,7 +1141,10 @@ public class Player : MonoBehaviour
             Body.angularDamping = FrontWheel.angularDamping = BackWheel.angularDamping = IsOnGround ? 0.05f : 1.0f;
             Body.linearDamping = FrontWheel.linearDamping = BackWheel.linearDamping = IsOnGround ? 0.0f : 0.3f;
         
-            airTurnDirection = 0;
+            if (IsOnGround == true)
+            {
+                airTurnDirection = 0;
+            }
         
             if (IsOnGround == false)
             {
@@ -1160,7 +1163,7 @@ public class Player : MonoBehaviour
                     airTurnStartTime = Time.time;
                 }
 
-                airTurnDirection = (int)Mathf.Sign(tiltSidewaysInput);
+                airTurnDirection = Mathf.Abs(tiltSidewaysInput) > 0.1f ? (int)Mathf.Sign(tiltSidewaysInput) : 0;
 
                 TrackedEulerRotate(
                     Body.transform, 

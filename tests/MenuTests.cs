@@ -220,15 +220,18 @@ public class MenuTests
     {
         Session.Start();
         int value = 150;
-        void Ui() => ClayUI.SliderInt(new Box("slider").Sizing(Clay_SizingAxis.Fixed(400), Clay_SizingAxis.Fixed(30)), ref value, 10, 20);
+        BoxData data = default;
+        void Ui() => data = ClayUI.SliderInt(new Box("slider").Sizing(Clay_SizingAxis.Fixed(400), Clay_SizingAxis.Fixed(30)), ref value, 10, 20);
         Frame(Ui);
         Assert.Equal(20, value);
         var line = Of(Clay_RenderCommandType.CLAY_RENDER_COMMAND_TYPE_RECTANGLE).First(e => e.gpu.size.y == 4);
         Session.Run(MouseAt(line, 0.55f));
         Mouse.current.leftButton.Press();
         Frame(Ui);
+        Assert.Equal((true, true, false), (data.isHovered, data.isDown, data.wasClicked));
         Mouse.current.leftButton.Release();
         Frame(Ui);
+        Assert.Equal((false, true), (data.isDown, data.wasClicked));
         Assert.Equal(15, value);
         var handle = Of(Clay_RenderCommandType.CLAY_RENDER_COMMAND_TYPE_RECTANGLE).First(e => e.gpu.size.x == 15);
         Assert.Equal(line.gpu.pos.x + 200, handle.gpu.pos.x + 7.5f, 3);

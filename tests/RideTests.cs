@@ -129,6 +129,15 @@ public class RideTests
         Assert.True(plain > 20);
         Assert.True(p.State.LastGroundTouchAfterTrick < 0);
         Assert.True(Airtime(true) < plain * 0.8f);
+
+        // TiltSideways held in the air rolls the bike along AirTurnCurve from when it is first held.
+        Session.Run("hold Jump 1", "frames 2", "release Jump", "frames 4");
+        var up = p.Body.transform.up;
+        Session.Run("hold TiltSideways 1", "frames 6");
+        var early = Vector3.Angle(up, p.Body.transform.up);
+        Session.Run("frames 12");
+        Assert.False(p.IsOnGround);
+        Assert.True(early < 2 && Vector3.Angle(up, p.Body.transform.up) > 4);
     }
 
     [Fact]

@@ -130,6 +130,7 @@ public class RunTests
         Assert.Equal(2, output.ToString().Split("Warning: Loading leaderboard failed").Length - 1);
 
         File.Delete("leaderboard.json");
+        board = new Leaderboard();
         board.AddEntry(new LeaderboardEntry { UserName = "", Time = 1 });
         Assert.False(File.Exists("leaderboard.json"));
         foreach (var (name, level, finish, time) in new[] { ("Ann", 0, 0, 5), ("Ann", 0, 0, 7), ("Ann", 0, 0, 4), ("Ann", 0, 1, 9), ("Ann", 1, 0, 8), ("Bea", 0, 0, 6) })
@@ -257,6 +258,9 @@ public class RunTests
         Assert.Equal(0, arena.AllocateOffset<byte>());
         Assert.Equal(16, arena.AllocateArrayOffset<byte>(64));
         Assert.Throws<InvalidOperationException>(() => arena.AllocateBytes(1));
+        arena.Clear();
+        arena.AllocateArray<Vector3>(2)[1] = new Vector3(4, 5, 6);
+        Assert.Equal(new Vector3(4, 5, 6), arena.GetAtOffset<Vector3>(0, 1));
         arena.Dispose();
     }
 }

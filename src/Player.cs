@@ -1058,9 +1058,9 @@ public class Player : MonoBehaviour
 
             if(!IsOnGround)
             {
-                float centi = Quaternion.Angle(State.TrickBaseTransform.rotation, Body.transform.rotation);
+                float trickRotation = Quaternion.Angle(State.TrickBaseTransform.rotation, Body.transform.rotation);
 
-                State.TrickMaxRotation = Mathf.Max(State.TrickMaxRotation, centi);
+                State.TrickMaxRotation = Mathf.Max(State.TrickMaxRotation, trickRotation);
             }
 
             // Landing after at least 90 degrees of trick rotation counts as a trick landing and

@@ -83,7 +83,7 @@ public class SyncedBuffer<T> {
 }
 
 public class GlobalUI : MonoBehaviour {
-    public ClayUI clayI = new ClayUI();
+    public ClayUI clayUI = new ClayUI();
 
     public static GlobalUI instance = null;
     public Font[] fonts = new Font[0];
@@ -107,7 +107,7 @@ public class GlobalUI : MonoBehaviour {
         // A second instance only logs an error. The newest one still replaces the static instance.
         if (instance != null) Debug.LogError("Multiple GlobalUI!");
         instance = this;
-        clayI.Init(fonts, textures);
+        clayUI.Init(fonts, textures);
     }
 
     public void Update() {
@@ -129,10 +129,10 @@ public class GlobalUI : MonoBehaviour {
         // The fade is set before the UI pass so it uses this frame's state after any scene switch
         // above.
         HandleFade();
-        clayI.StartUpdate();
+        clayUI.StartUpdate();
         HandleMainMenu();
         HandleLevel();
-        clayI.EndUpdate();
+        clayUI.EndUpdate();
     }
 
     public static bool IsSceneLoaded(string sceneName) => SceneManager.GetSceneByName(sceneName).isLoaded;
@@ -400,6 +400,6 @@ public class GlobalUI : MonoBehaviour {
     public static DefaultColors GetDefaultStyle() => instance == null? new DefaultColors() : instance.defaultColors;
 
     private void OnDestroy() {
-        clayI.Destroy();
+        clayUI.Destroy();
     }
 }

@@ -160,8 +160,6 @@ public class Player : MonoBehaviour
 
     WheelCollisionResult WheelRaycast(Transform wheelTransform, float wheelSize)
     {
-        bool WheelOnGroundMask = true;
-
         var result = new WheelCollisionResult();
         int validCount = 0;
 
@@ -173,7 +171,7 @@ public class Player : MonoBehaviour
 
             if (Physics.Raycast(wheelTransform.position, dir, out RaycastHit hit, wheelSize, GroundLayers, QueryTriggerInteraction.Ignore))
             {
-                result.OnGround |= WheelOnGroundMask;
+                result.OnGround = true;
                 var forward = Vector3.Cross(wheelTransform.right, hit.normal);
 
                 result.GroundNormal += hit.normal;
@@ -189,7 +187,7 @@ public class Player : MonoBehaviour
             var dir = Vector3.down;
             if (Physics.Raycast(wheelTransform.position, dir, out RaycastHit hit, wheelSize, GroundLayers, QueryTriggerInteraction.Ignore))
             {
-                result.OnGround |= WheelOnGroundMask;
+                result.OnGround = true;
                 var forward = Vector3.Cross(wheelTransform.right, hit.normal);
 
                 result.GroundNormal += hit.normal;
@@ -269,7 +267,7 @@ public class Player : MonoBehaviour
         {
             var entry = new LeaderboardEntry();
             // IndexOf gives -1 when the last checkpoint group is not in the list.
-            entry.FinishGroup = System.Array.IndexOf(CurrentLevel.CheckpointGroups, CurrentLevel.LastCheckpointGroup); ;
+            entry.FinishGroup = System.Array.IndexOf(CurrentLevel.CheckpointGroups, CurrentLevel.LastCheckpointGroup);
             entry.Level = 0;
             entry.Time = State.LastRunTime;
             entry.UserName = nameField.value;
@@ -290,7 +288,7 @@ public class Player : MonoBehaviour
     void PrintForcesUI(RigidbodyReplayFrame frame, string title)
     {
         var defaultText = TextSettings.DefaultSmall();
-        ClayUI.Text($"{title}", defaultText);
+        ClayUI.Text(title, defaultText);
 
         for (int i = 0; i < frame.ForceCount; ++i)
         {
@@ -701,7 +699,6 @@ public class Player : MonoBehaviour
         bool isAccelerating = accelInput >= 0.1f;
 
         int currentGear = 0;
-        float delta = speed;
         // Finds the first gear whose top speed is above the current speed, for example Gears 10,
         // 20, 30 at speed 15 gives 15/20 = 0.75, times 0.8 is 0.6, plus 0.2 when accelerating is
         // 0.8, so RPM 80; Gears must not be empty.
@@ -709,7 +706,7 @@ public class Player : MonoBehaviour
         float ratio;
         for (int i = 0; i < Gears.Length; ++i)
         {
-            if (delta < Gears[i])
+            if (speed < Gears[i])
             {
                 gearRatio = speed / Gears[i];
                 break;
@@ -810,7 +807,6 @@ public class Player : MonoBehaviour
             var fType = (ForceType)i;
             var force = frame.GetForce(fType, ref CurrentReplay.Memory);
             var color = Replay.ForceColors[i % Replay.ForceColors.Length];
-            var fName = System.Enum.GetName(typeof(ForceType), fType);
 
             Debug.DrawRay(frame.Position, force, color);
         }

@@ -64,7 +64,6 @@ public class EffectsManager : MonoBehaviour
     {
         var speed = PlayerCtrl.Body.linearVelocity.magnitude;
 
-        var main = RearWheelParticles.main;
         var emit = RearWheelParticles.emission;
         var shape = RearWheelParticles.shape;
         var vel = RearWheelParticles.velocityOverLifetime;
@@ -80,11 +79,10 @@ public class EffectsManager : MonoBehaviour
             var pos = new Vector2(PlayerCtrl.Body.transform.position.x, PlayerCtrl.Body.transform.position.z);
             var distance = Vector2.Distance(flagPos, pos);
 
-            var velocity = PlayerCtrl.Body.linearVelocity.magnitude;
             // The trigger radius equals the current speed in units, so at 20 units per second a
             // flag fires within 20 units horizontally. IsTriggered stops it refiring until the
             // player leaves that radius.
-            if(distance <= velocity && !flag.IsTriggered)
+            if(distance <= speed && !flag.IsTriggered)
             {
                 flag.IsTriggered = true;
                 // The player's local y relative to the flag picks which side it was passed from,
@@ -92,7 +90,7 @@ public class EffectsManager : MonoBehaviour
                 var frontSide = flag.Effect.transform.InverseTransformPoint(PlayerCtrl.Body.transform.position).y < 0;
                 flag.Effect.TriggerEffect(frontSide ? FlagAnimation.Forward : FlagAnimation.Backward);
             }
-            else if (distance > velocity)
+            else if (distance > speed)
             {
                 flag.IsTriggered = false;
             }

@@ -46,14 +46,9 @@ namespace UnityEngine
         public void Play() => isPlaying = true;
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => isPlaying = false;
 
-        public MainModule main => new MainModule();
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
-
-        public struct MainModule
-        {
-        }
 
         public struct EmissionModule
         {

@@ -333,7 +333,7 @@ public class ClayUI
 
             val = Mathf.Clamp(val, min, max);
             // If min equals max, this divides by zero.
-            var sliderPercent = (float)(val - min) / (float)(max - min);
+            var sliderPercent = (float)(val - min) / (max - min);
 
             using (new Box("SliderHandle").DefaultButton().Sizing(Clay_SizingAxis.Fixed(15), Clay_SizingAxis.Fixed(30)).Floating(Clay_FloatingAttachPointType.CLAY_ATTACH_POINT_LEFT_CENTER, Clay_FloatingAttachPointType.CLAY_ATTACH_POINT_CENTER_CENTER, sliderPercent * lineBounds.width, 0).Radius(2).Border(1, Color.black).Build()) { }
         }

@@ -225,10 +225,8 @@ namespace Unity.Profiling
 
 namespace Unity.Collections
 {
+    // Only here so that ClayUI's using of this namespace resolves; no value of it is used.
     public enum Allocator
     {
-        None,
-        Temp,
-        Persistent,
     }
 }
